@@ -85,7 +85,7 @@ namespace LibSteganografia
 			// Calcolo della lunghezza massima dei contenuti.
 			int depthBytes = _depth / 8;
 			int bufferLength = _bmp.Width * _bmp.Height * depthBytes;
-			MaxContentLength = bufferLength / 8 - (CountSize + HashSize);
+			MaxContentLength = _bmp.Width * _bmp.Height * 3 / 8 - (CountSize + HashSize);
 			if (MaxContentLength < 0)
 				throw new ArgumentException("Spazio insufficiente all'interno del file");
 
@@ -96,7 +96,8 @@ namespace LibSteganografia
 			// Copia in memoria managed.
 			_pixels = new byte[bufferLength];
 			_Iptr = _data.Scan0;
-			Marshal.Copy(_Iptr, _pixels, 0, _pixels.Length);
+			for (int y = 0; y < _bmp.Height; y++)
+				Marshal.Copy(_Iptr + y * _data.Stride, _pixels, y * _bmp.Width * depthBytes, _bmp.Width * depthBytes);
 		}
 
 		/// <summary>
@@ -218,7 +219,9 @@ namespace LibSteganografia
 		{
 			if (_dirty)
 			{
-				Marshal.Copy(_pixels, 0, _Iptr, _pixels.Length);
+				int row = _bmp.Width * _depth / 8;
+				for (int y = 0; y < _bmp.Height; y++)
+					Marshal.Copy(_pixels, y * row, _Iptr + y * _data.Stride, row);
 				_bmp.UnlockBits(_data);
 				_bmp.Save(_path);
 				_dirty = false;
