@@ -96,8 +96,9 @@ namespace LibSteganografia
 			// Copia in memoria managed.
 			_pixels = new byte[bufferLength];
 			_Iptr = _data.Scan0;
+			int row = _bmp.Width * depthBytes;
 			for (int y = 0; y < _bmp.Height; y++)
-				Marshal.Copy(_Iptr + y * _data.Stride, _pixels, y * _bmp.Width * depthBytes, _bmp.Width * depthBytes);
+				Marshal.Copy(_Iptr + y * _data.Stride, _pixels, y * row, row);
 		}
 
 		/// <summary>
