@@ -73,9 +73,8 @@ namespace LibSteganografia
 			// Salva il percorso del file immagine.
 			_path = path;
 
-			// Apertura dell'immagine.
-			using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
-				_bmp = new Bitmap(fs);
+			// Apertura dell'immagine da una copia in memoria, che resta aperta per tutta la vita del bitmap.
+			_bmp = new Bitmap(new MemoryStream(File.ReadAllBytes(path)));
 
 			// Determinazione del formato dell'immagine.
 			_depth = Image.GetPixelFormatSize(_bmp.PixelFormat);
@@ -139,14 +138,14 @@ namespace LibSteganografia
 			int start_bit = skipBytes * 8;
 			int i = start_bit / 3 * bytes;
 			start_bit = start_bit / 3;
-			i += _depth == 32 ? start_bit + 1 : start_bit;
+			i += start_bit;
 
 			for (int n = 0; n < rawBuffer.Length; n++)
 			{
 				byte b = rawBuffer[n];
 				for (int m = 0; m < 8; m++)
 				{
-					if (_depth == 32 && i % 4 == 0)
+					if (_depth == 32 && i % 4 == 3)
 						i++;
 					int px = (_pixels[i] & 254) | (b & 1);
 					_pixels[i++] = (byte)px;
@@ -194,7 +193,7 @@ namespace LibSteganografia
 			int startBit = skipBytes * 8;
 			int i = startBit / 3 * bytes;
 			startBit %= 3;
-			i += _depth == 32 ? startBit + 1 : startBit;
+			i += startBit;
 
 			byte[] buffer = new byte[count];
 			for (int n=0; n < count; n++)
@@ -203,7 +202,7 @@ namespace LibSteganografia
 				for (int m = 0; m < 8; m++)
 				{
 					b >>= 1;
-					if (_depth == 32 && i % 4 == 0)
+					if (_depth == 32 && i % 4 == 3)
 						i++;                                      
 					if ((_pixels[i++] & 1) != 0)
 						b |= 128;

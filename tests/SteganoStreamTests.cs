@@ -32,6 +32,7 @@ public class SteganoStreamTests
 	[Theory]
 	[InlineData(PixelFormat.Format24bppRgb, "Bmp")]
 	[InlineData(PixelFormat.Format32bppArgb, "Png")]
+	[InlineData(PixelFormat.Format32bppRgb, "Bmp")]
 	public void NascondeERivelaIlContenuto(PixelFormat pixels, string format)
 	{
 		// Due immagini uguali con contenuti diversi: ciascuna restituisce il proprio.
